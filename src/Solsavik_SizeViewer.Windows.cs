@@ -10,7 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-namespace ZalsaRix {
+namespace ZalsaRix.Windows {
   static class Logic {
     public static string Size(long n){
       if(n<1024)return n+" B";
