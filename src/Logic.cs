@@ -64,7 +64,7 @@ namespace ZalsaRix {
                     row.Add(s); rowTot += s;
                     double len = rowTot / sh;
                     double w = 0;
-                    foreach (var v in row) { double l = v / len; if (l > w) w = l; }
+                    foreach (var v in row) { double l = v / len; double a = Math.Max(l / len, len / l); if (a > w) w = a; }
                     // Items are added while the worst aspect ratio keeps improving. The first item
                     // that makes it worse is taken out again and left for the next row.
                     if (w > worst && row.Count > 1) { row.RemoveAt(row.Count - 1); rowTot -= s; break; }
@@ -75,8 +75,8 @@ namespace ZalsaRix {
                 double len2 = rowTot / sh; double off = 0;
                 foreach (var v in row) {
                     double frac = v / rowTot; double a1 = sh * frac;
-                    if (wide) res.Add(new RectangleF((float)(r.X + off), (float)r.Y, (float)len2, (float)a1));
-                    else res.Add(new RectangleF((float)r.X, (float)(r.Y + off), (float)a1, (float)len2));
+                    if (wide) res.Add(new RectangleF((float)r.X, (float)(r.Y + off), (float)len2, (float)a1));
+                    else res.Add(new RectangleF((float)(r.X + off), (float)r.Y, (float)a1, (float)len2));
                     off += a1;
                 }
                 if (wide) r = new RectangleF((float)(r.X + len2), r.Y, (float)(r.Width - len2), r.Height);
