@@ -96,7 +96,7 @@ namespace ZalsaRix {
             // one of the roots below.
             if (path.IndexOf(@"\Users\", StringComparison.OrdinalIgnoreCase) >= 0) return false;
             string p = path.ToUpperInvariant();
-            return p.StartsWith(WIN) || p.StartsWith(PF) || p.StartsWith(PFX86) || p.StartsWith(PD);
+            return new[] { WIN, PF, PFX86, PD }.Any(x => x != "" && p.StartsWith(x));
         }
         public static string Hint(string path) {
             string p = path.ToUpperInvariant();
