@@ -23,9 +23,10 @@ namespace ZalsaRix {
         public static readonly List<KeyValuePair<string, long>> BigFiles = new List<KeyValuePair<string, long>>();
         public static readonly Dictionary<string, long> Files = new Dictionary<string, long>();
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static Node Scan(string path, CancellationToken t) {
-            // State is static, so only one scan may fill these at a time. Starting a new scan
-            // clears the results of the previous one.
+            // State is static, so only one scan may fill these at a time: a new scan waits until
+            // the running one has returned, then clears its results.
             tok = t; Count = 0; CloudOnly = 0; BigFiles.Clear(); Files.Clear();
             var node = Scan(new DirectoryInfo(path));
             if (node == null) return null;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -75,14 +76,20 @@ namespace ZalsaRix.Tests {
             for (int i = 0; i < 20; i++) for (int j = 0; j < 100; j++) Put(Path.Combine("first", "d" + i, "f" + j), 1);
             string second = Put(Path.Combine("second", "only"), 10);
             var cts = new CancellationTokenSource();
-            Node first = null; Scanner.Count = 0;
+            Node first = null, next = null; Scanner.Count = -1;
             var t = new Thread(() => first = Scanner.Scan(Path.Combine(dir, "first"), cts.Token));
-            t.Start();
-            while (Scanner.Count == 0) Thread.Yield();
-            cts.Cancel();
-            Assert.NotNull(Scanner.Scan(Path.GetDirectoryName(second), CancellationToken.None));
-            t.Join();
+            var t2 = new Thread(() => next = Scanner.Scan(Path.GetDirectoryName(second), CancellationToken.None));
+            // Holding the scanner's counting lock stops the running scan at its first file, so the
+            // new scan starts before the running one has looked at its cancel.
+            lock (typeof(Scanner).GetField("l", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)) {
+                t.Start();
+                while (Scanner.Count != 0) Thread.Yield();
+                t2.Start(); t2.Join(100);
+                cts.Cancel();
+            }
+            t.Join(); t2.Join();
             Assert.Null(first);
+            Assert.NotNull(next);
             Assert.Equal(new[] { second }, Scanner.Files.Keys);
         }
     }
