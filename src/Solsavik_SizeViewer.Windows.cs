@@ -136,6 +136,7 @@ namespace ZalsaRix.Windows {
     public static long CloudOnly;
     static List<KeyValuePair<string,long>> allFiles;
     static readonly object lk=new object();
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static Node Scan(string path,CancellationToken cancel){
       Count=0;CloudOnly=0;
       allFiles=new List<KeyValuePair<string,long>>();
