@@ -75,8 +75,8 @@ namespace ZalsaRix {
                 double len2 = rowTot / sh; double off = 0;
                 foreach (var v in row) {
                     double frac = v / rowTot; double a1 = sh * frac;
-                    if (wide) res.Add(new RectangleF((float)r.X, (float)(r.Y + off), (float)len2, (float)a1));
-                    else res.Add(new RectangleF((float)(r.X + off), (float)r.Y, (float)a1, (float)len2));
+                    if (wide) res.Add(new RectangleF(r.X, (float)(r.Y + off), (float)len2, (float)a1));
+                    else res.Add(new RectangleF((float)(r.X + off), r.Y, (float)a1, (float)len2));
                     off += a1;
                 }
                 if (wide) r = new RectangleF((float)(r.X + len2), r.Y, (float)(r.Width - len2), r.Height);
@@ -102,7 +102,7 @@ namespace ZalsaRix {
             string p = path.ToUpperInvariant();
             // The comparison is by upper-cased prefix, so any path inside the user's local temp
             // folder matches.
-            if (p.StartsWith((System.IO.Path.Combine(PROF, "APPDATA") + "").ToUpperInvariant().TrimEnd('\\') + @"\LOCAL\TEMP")) return "プログラムが一時的に使うフォルダ（消しても多くは平気です）";
+            if (p.StartsWith(System.IO.Path.Combine(PROF, "APPDATA").ToUpperInvariant().TrimEnd('\\') + @"\LOCAL\TEMP")) return "プログラムが一時的に使うフォルダ（消しても多くは平気です）";
             if (p.Contains(@"\MICROSOFT\EDGE\") || p.Contains(@"\GOOGLE\CHROME\")) return "ブラウザが見たページを保存している場所（容量が重くなったら、このブラウザを閉じてから LocalたCache の中を消せます。ブックマークやパスワードには触れません）";
             if (p.Contains(@"\MICROSOFT\OUTLOOK\") || p.Contains(@"\MICROSOFT\EXCHANGE")) return "メールの保存場所（大きい時は OneDrive などに移してもよいです）";
             return "";
