@@ -72,15 +72,15 @@ namespace ZalsaRix {
                     if (k >= n) break;
                 }
                 if (row.Count == 0) { row.Add(sizes[k] / tot * r.Width * r.Height); k++; }
-                double len2 = rowTot / sh; double off = 0;
+                double thick = rowTot / sh; double off = 0;
                 foreach (var v in row) {
-                    double frac = v / rowTot; double a1 = sh * frac;
-                    if (wide) res.Add(new RectangleF(r.X, (float)(r.Y + off), (float)len2, (float)a1));
-                    else res.Add(new RectangleF((float)(r.X + off), r.Y, (float)a1, (float)len2));
-                    off += a1;
+                    double frac = v / rowTot; double l = sh * frac;
+                    if (wide) res.Add(new RectangleF(r.X, (float)(r.Y + off), (float)thick, (float)l));
+                    else res.Add(new RectangleF((float)(r.X + off), r.Y, (float)l, (float)thick));
+                    off += l;
                 }
-                if (wide) r = new RectangleF((float)(r.X + len2), r.Y, (float)(r.Width - len2), r.Height);
-                else r = new RectangleF(r.X, (float)(r.Y + len2), r.Width, (float)(r.Height - len2));
+                if (wide) r = new RectangleF((float)(r.X + thick), r.Y, (float)(r.Width - thick), r.Height);
+                else r = new RectangleF(r.X, (float)(r.Y + thick), r.Width, (float)(r.Height - thick));
                 i += row.Count;
             }
             while (res.Count < n) res.Add(RectangleF.Empty);

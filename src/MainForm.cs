@@ -39,9 +39,8 @@ namespace ZalsaRix {
             var btn = new Button { Text = "📂 フォルダを選ぶ", AutoSize = true, Dock = DockStyle.Left, FlatStyle = FlatStyle.Flat };
             btn.Click += (s, e) => { using (var d = new FolderBrowserDialog { Description = "大きさを調べるフォルダ" })
                 if (d.ShowDialog(this) == DialogResult.OK) Start(d.SelectedPath); };
-            foreach (var d0 in DriveInfo.GetDrives()) {
-                if (!d0.IsReady || (d0.DriveType != DriveType.Fixed && d0.DriveType != DriveType.Removable)) continue;
-                var d = d0;
+            foreach (var d in DriveInfo.GetDrives()) {
+                if (!d.IsReady || (d.DriveType != DriveType.Fixed && d.DriveType != DriveType.Removable)) continue;
                 var b = new Button { Text = "💽 " + d.Name.TrimEnd('\\') + "  空き " + Logic.Size(d.AvailableFreeSpace), AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Color.White };
                 b.Click += (s, e) => Start(d.RootDirectory.FullName);
                 new ToolTip().SetToolTip(b, d.Name + "（" + Logic.Size(d.TotalSize) + " のうち " + Logic.Size(d.TotalSize - d.AvailableFreeSpace) + " を使用中）");

@@ -179,9 +179,9 @@ namespace ZalsaRix.Windows {
       // Child totals are added only after every child walk has returned, so each Size already
       // includes its whole subtree.
       foreach(var k in subs){dir.Size+=k.Size;dir.Files+=k.Files;}
-      var bigs=fl.Where(f2=>f2.Value>0).OrderByDescending(f2=>f2.Value).Take(40)
-                 .Select(f2=>new Node(){Name=Path.GetFileName(f2.Key),Path=f2.Key,Size=f2.Value,Files=1,Parent=dir}).ToList();
-      long bigSum=bigs.Sum(f2=>f2.Size),restBytes=fl.Sum(f2=>f2.Value)-bigSum;
+      var bigs=fl.Where(f=>f.Value>0).OrderByDescending(f=>f.Value).Take(40)
+                 .Select(f=>new Node(){Name=Path.GetFileName(f.Key),Path=f.Key,Size=f.Value,Files=1,Parent=dir}).ToList();
+      long bigSum=bigs.Sum(f=>f.Size),restBytes=fl.Sum(f=>f.Value)-bigSum;
       dir.Kids=subs.Concat(bigs).ToList();
       // Files outside the 40 largest fold into one node whose Path is the folder itself; zero-size
       // files add to its count but not its bytes.
