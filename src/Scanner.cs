@@ -54,7 +54,7 @@ namespace ZalsaRix {
                     if ((f.Attributes & FileAttributes.Offline) != 0) { CloudOnly += f.Length; continue; }
                     n.Size += f.Length; n.Files++;
                     n.Kids.Add(new Node { Name = f.Name, Path = f.FullName, Size = f.Length, Files = 1, Parent = n });
-                    lock (l) Count++;
+                    lock (lk) Count++;
                 }
             } catch { n.Denied = true; }
             // Reparse points such as junctions and symlinks are not followed, which avoids loops
@@ -73,6 +73,6 @@ namespace ZalsaRix {
             n.Kids.Sort((a, b) => b.Size.CompareTo(a.Size));
             return n;
         }
-        static readonly object l = new object();
+        static readonly object lk = new object();
     }
 }

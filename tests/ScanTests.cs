@@ -81,7 +81,7 @@ namespace ZalsaRix.Tests {
             var t2 = new Thread(() => next = Scanner.Scan(Path.GetDirectoryName(second), CancellationToken.None));
             // Holding the scanner's counting lock stops the running scan at its first file, so the
             // new scan starts before the running one has looked at its cancel.
-            lock (typeof(Scanner).GetField("l", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)) {
+            lock (typeof(Scanner).GetField("lk", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)) {
                 t.Start();
                 while (Scanner.Count != 0) Thread.Yield();
                 t2.Start(); t2.Join(100);
