@@ -31,7 +31,7 @@ namespace ZalsaRix.Windows {
       if(d==long.MinValue||Math.Abs(d)<1048576)return "";
       return (d>0?"＋":"－")+Size(Math.Abs(d));
     }
-    // quick-graph: squarified treemap → one rect per (original-index, size>0)
+    // Squarified treemap → one rect per (original-index, size>0)
     public static List<RectangleF> Squarify(IList<double> sizes,RectangleF box){
       // Zero or negative sizes are left out of the layout and keep an empty rectangle at their
       // index.
